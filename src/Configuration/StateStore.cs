@@ -1,0 +1,373 @@
+using System;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+using EvteTo.Hub.SfdAgent.Diagnostics;
+using EvteTo.Hub.SfdAgent.Interop.Windows;
+using EvteTo.Hub.SfdAgent.Security;
+
+namespace EvteTo.Hub.SfdAgent.Configuration
+{
+    public class StateStore : IStateStore
+    {
+        private static bool firstRun;
+        private readonly IAccessControl accessControl;
+        private readonly IAdvApi32 advApi32;
+        private readonly IWindowsIdentity windowsIdentity;
+
+        public StateStore(IAccessControl accessControl, IAdvApi32 advApi32, IWindowsIdentity windowsIdentity)
+        {
+            this.accessControl = accessControl;
+            this.advApi32 = advApi32;
+            this.windowsIdentity = windowsIdentity;
+        }
+
+        public bool DeleteStore(string store)
+        {
+            IStateRecord recordObject;
+            return !OpenStore(store, readOnly: false, create: false, out recordObject) || recordObject.Delete();
+        }
+
+        public bool DeleteRecord(string store, string recordName)
+        {
+            IStateRecord recordObject;
+            return !OpenStore(store, readOnly: false, create: false, out recordObject) || recordObject.DeleteRecord(recordName);
+        }
+
+        public bool OpenBaseRecord(bool readOnly, out IStateRecord record)
+        {
+            return Open("Software", "LanvaRenMDM", readOnly, create: false, out record);
+        }
+
+        public bool HasStore(string name)
+        {
+            IStateRecord recordObject;
+            return OpenRecord(out recordObject) && recordObject.HasRecord(name);
+        }
+
+        public bool OpenRecord(out IStateRecord record)
+        {
+            return Open("Software\\LanvaRenMDM\\", "AppDeploymentAgent", readOnly: true, create: false, out record);
+        }
+
+        public bool OpenStore(string name, bool readOnly, out IStateRecord record)
+        {
+            return Open("Software\\LanvaRenMDM\\AppDeploymentAgent\\", name, readOnly, create: false, out record);
+        }
+
+        public bool OpenOrCreateStore(string name, out IStateRecord record)
+        {
+            return Open("Software\\LanvaRenMDM\\AppDeploymentAgent\\", name, readOnly: false, create: true, out record);
+        }
+
+        public bool OpenStore(string name, bool readOnly, bool create, out IStateRecord record)
+        {
+            return Open("Software\\LanvaRenMDM\\AppDeploymentAgent\\", name, readOnly, create, out record);
+        }
+
+        public bool OpenOrCreateRecord(string name, string childRecordName, out IStateRecord record)
+        {
+            return Open("Software\\LanvaRenMDM\\AppDeploymentAgent\\" + name, childRecordName, readOnly: false, create: true, out record);
+        }
+
+        public bool OpenRecord(string name, string childRecordName, bool readOnly, out IStateRecord record)
+        {
+            return Open("Software\\LanvaRenMDM\\AppDeploymentAgent\\" + name, childRecordName, readOnly, create: false, out record);
+        }
+
+        public bool OpenVolatileRecord(string name, string childRecordName, out IStateRecord record)
+        {
+            record = new RegistryRecord(accessControl, advApi32, "Software\\LanvaRenMDM\\AppDeploymentAgent\\" + name, childRecordName, readOnly: false, create: false, null, isVolatile: true);
+            return true;
+        }
+
+        public bool OpenRecord(string name, string childRecordName, bool readOnly, bool create, out IStateRecord record)
+        {
+            return Open("Software\\LanvaRenMDM\\AppDeploymentAgent\\" + name, childRecordName, readOnly, create, out record);
+        }
+
+        private bool Open(string parentPath, string name, bool readOnly, bool create, out IStateRecord record)
+        {
+            try
+            {
+                if (!readOnly)
+                {
+                    if (firstRun)
+                    {
+                        if (!SanitizeRegistryPermissions())
+                        {
+                            Logger.TraceSource.Error("SanitizeRegistryPermissions failed.");
+                            record = null;
+                            return false;
+                        }
+                        firstRun = false;
+                    }
+                    string value = parentPath.EndsWith("\\") ? string.Empty : "\\";
+                    string storeName = parentPath + value + name.TrimStart(new char[1] { '\\' });
+                    if (!GetAclUser(GetStoreName(storeName), out SecurityIdentifier user))
+                    {
+                        Logger.TraceSource.Information("No Acl Users: GetAclUser(" + storeName + ").");
+                    }
+                    if (!accessControl.GetRegistrySecurity(user, adminACL: true, out RegistrySecurity registrySecurity))
+                    {
+                        Logger.TraceSource.Error("Failed creating security attributes for user");
+                        record = null;
+                        return false;
+                    }
+                    record = new RegistryRecord(accessControl, advApi32, parentPath, name, readOnly: false, create, registrySecurity);
+                }
+                else
+                {
+                    record = new RegistryRecord(accessControl, advApi32, parentPath, name, readOnly: true, create: false, null);
+                }
+                if (record.Exists())
+                {
+                    return true;
+                }
+            }
+            catch (Exception exception)
+            {
+                Logger.TraceSource.Error(exception);
+            }
+            record = null;
+            return false;
+        }
+
+        /// <summary>
+        /// Ensures that the registry ACLs are corrected
+        /// </summary>
+        /// <returns>Whether the operations was carried out without errors</returns>
+        public bool SanitizeRegistryPermissions()
+        {
+            try
+            {
+                if (!windowsIdentity.GetCurrentProcessSid(out SecurityIdentifier sid))
+                {
+                    Logger.TraceSource.Warning("Failed to determine process sid. Unable to sanitize registry permissions.");
+                    return false;
+                }
+                if (!sid.IsSystemSid() && !windowsIdentity.IsRunningAsAdministrator())
+                {
+                    Logger.TraceSource.Warning("User " + sid.Value + " is neither System nor Admin. Unable to sanitize registry permissions.");
+                    return false;
+                }
+                Logger.TraceSource.Information("User is System or Admin, Sanitizing registry permissions.");
+                if (!accessControl.GetRegistrySecurity(adminACL: true, out RegistrySecurity databaseSecurity))
+                {
+                    Logger.TraceSource.Warning("Failed GetRegistrySecurity. Unable to sanitize registry permissions.");
+                    return false;
+                }
+                if (!ResetRegistryPermissions())
+                {
+                    Logger.TraceSource.Warning("ResetRegistryPermissions failed.");
+                }
+                if (!UpdateStorePermissions("AppManifests", Sids.Interactive))
+                {
+                    Logger.TraceSource.Warning("UpdateStorePermissions(AppManifests, Interactive) failed.");
+                }
+                if (!UpdateStorePermissions("Queue", Sids.Interactive))
+                {
+                    Logger.TraceSource.Warning("UpdateStorePermissions(Queue, Interactive) failed.");
+                }
+                using (RegistryRecord registryRecord = new RegistryRecord(accessControl, advApi32, "Software\\LanvaRenMDM\\", "AppDeploymentAgent", readOnly: false, create: true, databaseSecurity, isVolatile: false))
+                {
+                    foreach (IStateRecord record in registryRecord.GetRecords(false))
+                    {
+                        using (record)
+                        {
+                            if (record.Name.StartsWith("S-"))
+                            {
+                                if (!Sids.GetSid(record.Name, out sid))
+                                {
+                                    Logger.TraceSource.Error("Failed to parse Sid: " + record.Name + ".");
+                                }
+                                else if (sid.IsSystemSid())
+                                {
+                                    UpdateStorePermissions(record.Name, Sids.Interactive);
+                                }
+                                else
+                                {
+                                    UpdateStorePermissions(record.Name, sid);
+                                }
+                                continue;
+                            }
+                            if (record.Name == "AppManifests" || record.Name == "Queue")
+                            {
+                                UpdateStorePermissions(record.Name, Sids.Interactive);
+                            }
+                        }
+                    }
+                    return true;
+                }
+            }
+            catch (Exception exception)
+            {
+                Logger.TraceSource.Error(exception);
+                return false;
+            }
+        }
+
+        private bool ResetRegistryPermissions()
+        {
+            try
+            {
+                Logger.TraceSource.Information("Called.");
+                if (!accessControl.GetRegistrySecurity(adminACL: true, out RegistrySecurity databaseSecurity))
+                {
+                    return false;
+                }
+                if (!accessControl.ResetRegistrySecurity("Software\\LanvaRenMDM\\", true))
+                {
+                    Logger.TraceSource.Warning("ResetRegistrySecurity failed: Software\\LanvaRenMDM\\");
+                }
+                using (RegistryRecord registryRecord = new RegistryRecord(accessControl, advApi32, "Software", "LanvaRenMDM", readOnly: false, create: true, databaseSecurity, isVolatile: false))
+                {
+                    if (!registryRecord.Exists())
+                    {
+                        Logger.TraceSource.Error("Failed open/create Software\\LanvaRenMDM\\ key");
+                        return false;
+                    }
+                    registryRecord.Key.SetAccessControl(databaseSecurity);
+                }
+                using (IStateRecord stateRecord = new RegistryRecord(accessControl, advApi32, "Software\\LanvaRenMDM\\", "AppDeploymentAgent", readOnly: false, create: true, databaseSecurity, isVolatile: false))
+                {
+                    if (!stateRecord.Exists())
+                    {
+                        Logger.TraceSource.Error("Failed open/create Software\\LanvaRenMDM\\AppDeploymentAgent\\ key");
+                        return false;
+                    }
+                }
+                if (!accessControl.ResetRegistrySecurity("Software\\LanvaRenMDM\\AppDeploymentAgent\\", false))
+                {
+                    Logger.TraceSource.Warning("ResetRegistrySecurity failed: Software\\LanvaRenMDM\\AppDeploymentAgent\\");
+                    return false;
+                }
+                return true;
+            }
+            catch (Exception exception)
+            {
+                Logger.TraceSource.Error(exception);
+                return false;
+            }
+        }
+
+        private bool UpdateStorePermissions(string store, SecurityIdentifier sid)
+        {
+            Logger.TraceSource.Information("Called for " + store + ", user: " + sid?.Value);
+            try
+            {
+                if (!accessControl.GetRegistrySecurity(sid, adminACL: false, out RegistrySecurity databaseSecurity))
+                {
+                    return false;
+                }
+                using (RegistryRecord registryRecord = new RegistryRecord(accessControl, advApi32, "Software\\LanvaRenMDM\\AppDeploymentAgent\\", store, readOnly: false, create: true, databaseSecurity, isVolatile: false))
+                {
+                    if (!registryRecord.Exists())
+                    {
+                        Logger.TraceSource.Error("Failed open/create Software\\LanvaRenMDM\\AppDeploymentAgent\\" + store + " key");
+                        return false;
+                    }
+                    registryRecord.Key.SetAccessControl(databaseSecurity);
+                    foreach (IStateRecord item in registryRecord)
+                    {
+                        using (item)
+                        {
+                            if (item is RegistryRecord registryRecord2 && !accessControl.ResetRegistrySecurity(registryRecord2.Path, false))
+                            {
+                                Logger.TraceSource.Warning("ResetRegistrySecurity failed: " + registryRecord2.Path);
+                            }
+                        }
+                    }
+                }
+                return true;
+            }
+            catch (Exception exception)
+            {
+                Logger.TraceSource.Error(exception);
+                return false;
+            }
+        }
+
+        public static bool GetAclUser(string name, out SecurityIdentifier sid)
+        {
+            if (name == "AppManifests" || name == "Queue" || name == Sids.GetSystemSid())
+            {
+                sid = Sids.Interactive;
+                return true;
+            }
+            if (name.StartsWith("S-"))
+            {
+                if (Sids.GetSid(name, out sid))
+                {
+                    return true;
+                }
+                Logger.TraceSource.Warning("SidStringToCSid failed (" + name + ")");
+            }
+            sid = null;
+            return false;
+        }
+
+        public static string GetStoreName(string path)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                return string.Empty;
+            }
+            int num = ("Software\\LanvaRenMDM\\AppDeploymentAgent\\").Length;
+            if (path.IndexOf("Software\\LanvaRenMDM\\AppDeploymentAgent\\", StringComparison.Ordinal) == 0)
+            {
+                int num2 = path.IndexOf("\\", num, StringComparison.Ordinal);
+                if (num2 <= 0)
+                {
+                    return path.Substring(num);
+                }
+                return path.Substring(num, num2 - num);
+            }
+            return string.Empty;
+        }
+
+        public bool MoveRecord(IStateRecord sourceStore, string destStoreName, string recordName)
+        {
+            Logger.TraceSource.Information("Moving " + recordName + " from store " + sourceStore.Name + " to " + destStoreName);
+            if (OpenOrCreateStore(destStoreName, out IStateRecord record))
+            {
+                using (record)
+                {
+                    if (sourceStore.GetRecord(recordName, readOnly: false, out IStateRecord record2))
+                    {
+                        record.AddRecord(record2);
+                        record2.Delete();
+                        record2.Dispose();
+                    }
+                    else
+                    {
+                        Logger.TraceSource.Warning("Source record not found. Store: " + sourceStore.Path + "\\" + recordName);
+                        return false;
+                    }
+                }
+                return true;
+            }
+            Logger.TraceSource.Warning("OpenOrCreateStore failed. Store: " + destStoreName);
+            return false;
+        }
+
+        public bool CopyRecord(IStateRecord sourceStore, string destStoreName, string recordName)
+        {
+            Logger.TraceSource.Information("Copying " + recordName + " from store " + sourceStore.Name + " to " + destStoreName);
+            if (OpenOrCreateStore(destStoreName, out IStateRecord record))
+            {
+                using (record)
+                {
+                    if (sourceStore.GetRecord(recordName, readOnly: false, out IStateRecord record2))
+                    {
+                        return record.AddRecord(record2);
+                    }
+                    Logger.TraceSource.Warning("Source record not found. Store: " + sourceStore.Path + "\\" + recordName);
+                    return false;
+                }
+            }
+            Logger.TraceSource.Warning("OpenOrCreateStore failed. Store: " + destStoreName);
+            return false;
+        }
+    }
+}
