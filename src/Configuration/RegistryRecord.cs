@@ -95,7 +95,7 @@ namespace EvteTo.Hub.SfdAgent.Configuration
 				if(Key == null)
 					return false;
 
-				return Key.GetValueKind(name) != RegistryValueKind.None;
+				return Key.GetValueKind(name) is var kind && kind != RegistryValueKind.None && kind != RegistryValueKind.Unknown;
 			}
 			catch(IOException)
 			{
@@ -305,7 +305,7 @@ namespace EvteTo.Hub.SfdAgent.Configuration
 
 			try
 			{
-				return Key.GetSubKeyNames().Contains(name);
+				return Key.GetSubKeyNames().Contains(name, StringComparer.OrdinalIgnoreCase);
 			}
 			catch(Exception ex)
 			{

@@ -2,6 +2,7 @@ using System;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
+using EvteTo.Hub.SfdAgent.Common;
 using EvteTo.Hub.SfdAgent.Diagnostics;
 using EvteTo.Hub.SfdAgent.Interop.Windows;
 using EvteTo.Hub.SfdAgent.Security;
@@ -10,6 +11,9 @@ namespace EvteTo.Hub.SfdAgent.Configuration
 {
     public class StateStore : IStateStore
     {
+        private const string CommonStore = "Common";
+        private const string FlagsStore = "Flags";
+        private const string PoliciesStore = "Policies";
         private static bool firstRun;
         private readonly IAccessControl accessControl;
         private readonly IAdvApi32 advApi32;
@@ -368,6 +372,126 @@ namespace EvteTo.Hub.SfdAgent.Configuration
             }
             Logger.TraceSource.Warning("OpenOrCreateStore failed. Store: " + destStoreName);
             return false;
+        }
+
+        public bool GetCommonStoreValue<T>(string name, out T value)
+        {
+            T result = default(T);
+            bool found = UseRecord(OpenStore(CommonStore, readOnly: true, out IStateRecord record), record, r => r.GetValue(name, out result));
+            value = result;
+            return found;
+        }
+
+        public bool HasCommonStoreValue(string name)
+        {
+            return UseRecord(OpenStore(CommonStore, readOnly: true, out IStateRecord record), record, r => r.HasValue(name));
+        }
+
+        public bool SetCommonStoreValue<T>(string name, T value)
+        {
+            return UseRecord(OpenOrCreateStore(CommonStore, out IStateRecord record), record, r => r.SetValue(name, value));
+        }
+
+        public bool DeleteCommonStoreValue(string name)
+        {
+            return UseRecord(OpenStore(CommonStore, readOnly: false, out IStateRecord record), record, r => r.DeleteValue(name), whenMissing: true);
+        }
+
+        public bool HasFlag(string name)
+        {
+            return UseRecord(OpenStore(FlagsStore, readOnly: true, out IStateRecord record), record, r => r.HasValue(name));
+        }
+
+        /// <summary>
+        /// A flag holds its creation time as a QWord (DateTime.ToBinary).
+        /// </summary>
+        public bool GetFlag(string name, out DateTime createdTime)
+        {
+            long binary = 0;
+            bool found = UseRecord(OpenStore(FlagsStore, readOnly: true, out IStateRecord record), record, r => r.GetValue(name, out binary));
+            createdTime = found ? DateTime.FromBinary(binary) : default(DateTime);
+            return found;
+        }
+
+        public bool SetFlag(string name, bool updateTime)
+        {
+            return (!updateTime && HasFlag(name)) || SetFlag(name, DateTime.Now);
+        }
+
+        public bool SetFlag(string name, DateTime createdTime)
+        {
+            return UseRecord(OpenOrCreateStore(FlagsStore, out IStateRecord record), record, r => r.SetValue(name, createdTime.ToBinary()));
+        }
+
+        public bool ClearFlag(string name)
+        {
+            return UseRecord(OpenStore(FlagsStore, readOnly: false, out IStateRecord record), record, r => r.DeleteValue(name), whenMissing: true);
+        }
+
+        /// <summary>
+        /// Whether the flag is set and, when timeoutSeconds is not negative, not older than that.
+        /// </summary>
+        public bool CheckFlag(string name, int timeoutSeconds, bool deleteOnTimeout)
+        {
+            if (!GetFlag(name, out DateTime createdTime))
+            {
+                return false;
+            }
+            if (timeoutSeconds < 0 || (DateTime.UtcNow - createdTime.ToUniversalTime()).TotalSeconds <= timeoutSeconds)
+            {
+                return true;
+            }
+            if (deleteOnTimeout)
+            {
+                ClearFlag(name);
+            }
+            return false;
+        }
+
+        public bool SetPolicyValue<T>(SfdConstants.PolicyNames policyName, Guid appId, T value)
+        {
+            return UseRecord(OpenPolicies(appId, readOnly: false, create: true, out IStateRecord record), record, r => r.SetValue(policyName.ToString(), value));
+        }
+
+        public T GetPolicyValue<T>(SfdConstants.PolicyNames policyName, Guid appId)
+        {
+            T value = default(T);
+            UseRecord(OpenPolicies(appId, readOnly: true, create: false, out IStateRecord record), record, r => r.GetValue(policyName.ToString(), out value));
+            return value;
+        }
+
+        public bool IsPolicySet(SfdConstants.PolicyNames policyName, Guid appId)
+        {
+            return UseRecord(OpenPolicies(appId, readOnly: true, create: false, out IStateRecord record), record, r => r.HasValue(policyName.ToString()));
+        }
+
+        public bool ClearPolicy(SfdConstants.PolicyNames policyName, Guid appId)
+        {
+            return UseRecord(OpenPolicies(appId, readOnly: false, create: false, out IStateRecord record), record, r => r.DeleteValue(policyName.ToString()), whenMissing: true);
+        }
+
+        /// <summary>
+        /// Machine-wide policies (Guid.Empty) stand in the Policies store, an app's in its record there.
+        /// </summary>
+        private bool OpenPolicies(Guid appId, bool readOnly, bool create, out IStateRecord record)
+        {
+            if (appId == Guid.Empty)
+            {
+                return OpenStore(PoliciesStore, readOnly, create, out record);
+            }
+            return OpenRecord(PoliciesStore, appId.ToString(), readOnly, create, out record);
+        }
+
+        private static bool UseRecord(bool opened, IStateRecord record, Func<IStateRecord, bool> use, bool whenMissing = false)
+        {
+            if (!opened)
+            {
+                return whenMissing;
+            }
+            using (record)
+            {
+                return use(record);
+            }
         }
     }
 }

@@ -1,0 +1,7 @@
+namespace EvteTo.Hub.SfdAgent.Common
+{
+    public static class StringExtensions
+    {
+        public static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
+    }
+}
