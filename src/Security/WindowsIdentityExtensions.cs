@@ -113,7 +113,7 @@ namespace EvteTo.Hub.SfdAgent.Security
                 out IntPtr targetHandle,
                 0,
                 false,
-                (uint)DuplicateOptions.SAME_ACCESS))
+                (uint)DuplicateOptions.DUPLICATE_SAME_ACCESS))
             {
                 duplicateHandle = new SafeAccessTokenHandle(targetHandle);
                 return true;
