@@ -339,7 +339,11 @@ namespace EvteTo.Hub.SfdAgent.Configuration
                 {
                     if (sourceStore.GetRecord(recordName, readOnly: false, out IStateRecord record2))
                     {
-                        record.AddRecord(record2);
+                        if (!record.AddRecord(record2))
+                        {
+                            record2.Dispose();
+                            return false;
+                        }
                         record2.Delete();
                         record2.Dispose();
                     }

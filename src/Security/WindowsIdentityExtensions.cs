@@ -162,7 +162,7 @@ namespace EvteTo.Hub.SfdAgent.Security
         {
             var newPrivilege = default(TOKEN_PRIVILEGE);
             newPrivilege.Set(privilege, true);
-            return EnableDisablePrivileges(tokenHandle, newPrivilege, out bool notAllAssigned);
+            return EnableDisablePrivileges(tokenHandle, newPrivilege, out bool notAllAssigned) && !notAllAssigned;
         }
 
         private static bool EnableDisablePrivileges(SafeAccessTokenHandle tokenHandle, TOKEN_PRIVILEGE newPrivilege, out bool notAllAssigned)

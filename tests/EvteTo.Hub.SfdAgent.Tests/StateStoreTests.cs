@@ -115,6 +115,12 @@ namespace EvteTo.Hub.SfdAgent.Tests
             {
                 Assert.True(stateStore.CopyRecord(source, "TestStore2", "Record"));
                 Assert.True(source.HasRecord("Record"));
+                const string appId = "{3F2504E0-4F89-11D3-9A0C-0305E82C3301}";
+                using (IStateRecord app = source.GetOrCreateRecord(appId))
+                    app.SetValue("Value", 1L);
+                // Moved into itself, the record cannot be added to the destination, so it stays.
+                Assert.False(stateStore.MoveRecord(source, "TestStore\\" + appId, appId));
+                Assert.True(source.HasRecord(appId));
                 Assert.True(stateStore.MoveRecord(source, "TestStore3", "Record"));
                 Assert.False(source.HasRecord("Record"));
                 Assert.False(stateStore.MoveRecord(source, "TestStore3", "Record"));
