@@ -168,30 +168,30 @@ namespace EvteTo.Hub.SfdAgent.Configuration
 			try
 			{
 				var type  = typeof(T);
-				var value2 = (object)value;
+				var storedValue = (object)value;
 
 				if(type.IsEnum)
 				{
 					type  = Enum.GetUnderlyingType(type);
-					value2 = Convert.ChangeType(value, type);
+					storedValue = Convert.ChangeType(value, type);
 				}
 
 
-				if(value2 is long lValue)
+				if(storedValue is long lValue)
 				{
 					Key.SetValue(name, lValue, RegistryValueKind.QWord);
 				}
-				else if(value2 is ulong ulValue)
+				else if(storedValue is ulong ulValue)
 				{
 					Key.SetValue(name, (long)ulValue, RegistryValueKind.QWord);
 				}
-				else if(value2 is uint uiValue)
+				else if(storedValue is uint uiValue)
 				{
 					Key.SetValue(name, (int)uiValue, RegistryValueKind.DWord);
 				}
-				else if(value2 is byte || value2 is sbyte || value2 is ushort || value2 is short || value2 is int)
+				else if(storedValue is byte || storedValue is sbyte || storedValue is ushort || storedValue is short || storedValue is int)
 				{
-					Key.SetValue(name, value2, RegistryValueKind.DWord);
+					Key.SetValue(name, storedValue, RegistryValueKind.DWord);
 				}
 				else
 				{
@@ -366,8 +366,8 @@ namespace EvteTo.Hub.SfdAgent.Configuration
 					foreach(var (name, value) in record.GetValues())
 						key.SetValue(name, value);
 
-					foreach(var rs in record.GetRecords(true)) using(rs) 
-						key.AddRecord(rs);
+					foreach(var child in record.GetRecords(true)) using(child) 
+						key.AddRecord(child);
 				}
 
 				return true;

@@ -28,14 +28,12 @@ namespace EvteTo.Hub.SfdAgent.Configuration
 
         public bool DeleteStore(string store)
         {
-            IStateRecord recordObject;
-            return !OpenStore(store, readOnly: false, create: false, out recordObject) || recordObject.Delete();
+            return !OpenStore(store, readOnly: false, create: false, out IStateRecord storeRecord) || storeRecord.Delete();
         }
 
         public bool DeleteRecord(string store, string recordName)
         {
-            IStateRecord recordObject;
-            return !OpenStore(store, readOnly: false, create: false, out recordObject) || recordObject.DeleteRecord(recordName);
+            return !OpenStore(store, readOnly: false, create: false, out IStateRecord storeRecord) || storeRecord.DeleteRecord(recordName);
         }
 
         public bool OpenBaseRecord(bool readOnly, out IStateRecord record)
@@ -45,8 +43,7 @@ namespace EvteTo.Hub.SfdAgent.Configuration
 
         public bool HasStore(string name)
         {
-            IStateRecord recordObject;
-            return OpenRecord(out recordObject) && recordObject.HasRecord(name);
+            return OpenRecord(out IStateRecord agentRecord) && agentRecord.HasRecord(name);
         }
 
         public bool OpenRecord(out IStateRecord record)
@@ -106,8 +103,8 @@ namespace EvteTo.Hub.SfdAgent.Configuration
                         }
                         firstRun = false;
                     }
-                    string value = parentPath.EndsWith("\\") ? string.Empty : "\\";
-                    string storeName = parentPath + value + name.TrimStart(new char[1] { '\\' });
+                    string separator = parentPath.EndsWith("\\") ? string.Empty : "\\";
+                    string storeName = parentPath + separator + name.TrimStart('\\');
                     if (!GetAclUser(GetStoreName(storeName), out SecurityIdentifier user))
                     {
                         Logger.TraceSource.Information("No Acl Users: GetAclUser(" + storeName + ").");
@@ -276,9 +273,9 @@ namespace EvteTo.Hub.SfdAgent.Configuration
                     {
                         using (item)
                         {
-                            if (item is RegistryRecord registryRecord2 && !accessControl.ResetRegistrySecurity(registryRecord2.Path, false))
+                            if (item is RegistryRecord childRecord && !accessControl.ResetRegistrySecurity(childRecord.Path, false))
                             {
-                                Logger.TraceSource.Warning("ResetRegistrySecurity failed: " + registryRecord2.Path);
+                                Logger.TraceSource.Warning("ResetRegistrySecurity failed: " + childRecord.Path);
                             }
                         }
                     }
@@ -317,15 +314,15 @@ namespace EvteTo.Hub.SfdAgent.Configuration
             {
                 return string.Empty;
             }
-            int num = ("Software\\LanvaRenMDM\\AppDeploymentAgent\\").Length;
+            int prefixLength = "Software\\LanvaRenMDM\\AppDeploymentAgent\\".Length;
             if (path.IndexOf("Software\\LanvaRenMDM\\AppDeploymentAgent\\", StringComparison.Ordinal) == 0)
             {
-                int num2 = path.IndexOf("\\", num, StringComparison.Ordinal);
-                if (num2 <= 0)
+                int storeEnd = path.IndexOf("\\", prefixLength, StringComparison.Ordinal);
+                if (storeEnd <= 0)
                 {
-                    return path.Substring(num);
+                    return path.Substring(prefixLength);
                 }
-                return path.Substring(num, num2 - num);
+                return path.Substring(prefixLength, storeEnd - prefixLength);
             }
             return string.Empty;
         }
@@ -333,19 +330,19 @@ namespace EvteTo.Hub.SfdAgent.Configuration
         public bool MoveRecord(IStateRecord sourceStore, string destStoreName, string recordName)
         {
             Logger.TraceSource.Information("Moving " + recordName + " from store " + sourceStore.Name + " to " + destStoreName);
-            if (OpenOrCreateStore(destStoreName, out IStateRecord record))
+            if (OpenOrCreateStore(destStoreName, out IStateRecord destStore))
             {
-                using (record)
+                using (destStore)
                 {
-                    if (sourceStore.GetRecord(recordName, readOnly: false, out IStateRecord record2))
+                    if (sourceStore.GetRecord(recordName, readOnly: false, out IStateRecord sourceRecord))
                     {
-                        if (!record.AddRecord(record2))
+                        if (!destStore.AddRecord(sourceRecord))
                         {
-                            record2.Dispose();
+                            sourceRecord.Dispose();
                             return false;
                         }
-                        record2.Delete();
-                        record2.Dispose();
+                        sourceRecord.Delete();
+                        sourceRecord.Dispose();
                     }
                     else
                     {
@@ -362,13 +359,13 @@ namespace EvteTo.Hub.SfdAgent.Configuration
         public bool CopyRecord(IStateRecord sourceStore, string destStoreName, string recordName)
         {
             Logger.TraceSource.Information("Copying " + recordName + " from store " + sourceStore.Name + " to " + destStoreName);
-            if (OpenOrCreateStore(destStoreName, out IStateRecord record))
+            if (OpenOrCreateStore(destStoreName, out IStateRecord destStore))
             {
-                using (record)
+                using (destStore)
                 {
-                    if (sourceStore.GetRecord(recordName, readOnly: false, out IStateRecord record2))
+                    if (sourceStore.GetRecord(recordName, readOnly: false, out IStateRecord sourceRecord))
                     {
-                        return record.AddRecord(record2);
+                        return destStore.AddRecord(sourceRecord);
                     }
                     Logger.TraceSource.Warning("Source record not found. Store: " + sourceStore.Path + "\\" + recordName);
                     return false;
